@@ -15,13 +15,12 @@ namespace Intel.SBA.Security.Authenticode
     {
         #region Public Members
         /// <summary>
-        /// Compared case-insensitively but otherwise exactly, so any extra characters in an entry
-        /// keep it from matching a plain thumbprint string.
+        /// Leaf certificate thumbprints, compared case-insensitively.
         /// </summary>
         public static readonly List<string> IntelHash = new List<string>
             {
                 "F19B68BEB4ACB3F92AFD1008F2456FBC28FCC49C",
-                "\u200F\u200FC1090B1606F9BC9293BAE8BFC3CF12C3061EE5E9" 
+                "C1090B1606F9BC9293BAE8BFC3CF12C3061EE5E9"
             };
 
         public static readonly string IntelSmartConnectHash = "5CC4A7D43138BF8FC86CA9107E9753B0228EBDD6";
@@ -446,6 +445,7 @@ namespace Intel.SBA.Security.Authenticode
         {
             var chain = new X509Chain(true) { ChainPolicy = { RevocationMode = X509RevocationMode.NoCheck } };
             bool chainStatus = chain.Build(cert);
+            X509ChainStatus[] builtChainStatus = chain.ChainStatus;
 
             if (chainStatus == false)
             {
@@ -470,9 +470,8 @@ namespace Intel.SBA.Security.Authenticode
             {
                 var thisCouldBeBecauseThereIsNoNetwork = true;
 
-                // Reads the status of whichever chain object is current, which after the
-                // replacement above has no status entries. The offline flag then stays true.
-                foreach (X509ChainStatus x509ChainStatus in chain.ChainStatus)
+                // Reads the statuses of the chain that was built, not of its replacement.
+                foreach (X509ChainStatus x509ChainStatus in builtChainStatus)
                 {
                     // Any status other than a partial chain or NoError means a real validation
                     // fault, so the offline excuse is dropped.
