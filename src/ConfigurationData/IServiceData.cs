@@ -1,0 +1,7 @@
+namespace Intel.SBA.ConfigurationData
+{
+    public interface IServiceData
+    {
+        void Save();
+    }
+}
