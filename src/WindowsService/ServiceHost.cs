@@ -205,9 +205,18 @@ namespace Intel.SBA.WindowsService
                 {
                     // Local copy so each thread closure holds its own piece.
                     ServicePiece service = servicePiece;
-                    // The catch covers only creating and starting the thread, not exceptions
-                    // thrown by OnPowerEvent on that thread.
-                    Thread powerEventThread = new Thread(() => service.OnPowerEvent(powerStatus));
+                    // A piece that throws is logged on its own thread, and the others still get the event.
+                    Thread powerEventThread = new Thread(() =>
+                        {
+                            try
+                            {
+                                service.OnPowerEvent(powerStatus);
+                            }
+                            catch (Exception ex)
+                            {
+                                Log.Error(ex);
+                            }
+                        });
                     powerEventThreads.Add(powerEventThread);
                     powerEventThread.Start();
                 }
