@@ -18,7 +18,6 @@ typedef struct {
     void *pgKnownSubject;
 } WINTRUST_FILE_INFO;
 
-#pragma pack(push, 4)
 typedef struct {
     uint32_t cbStruct;
     void *pPolicyCallbackData;
@@ -28,7 +27,6 @@ typedef struct {
     uint32_t dwUnionChoice;
     WINTRUST_FILE_INFO *pFile;
 } WINTRUST_DATA;
-#pragma pack(pop)
 
 static int read_at(FILE *f, long offset, void *buffer, size_t size)
 {

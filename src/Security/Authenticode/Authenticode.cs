@@ -95,7 +95,7 @@ namespace Intel.SBA.Security.Authenticode
         /// the WINTRUST_ACTION_GENERIC_VERIFY_V2 policy provider. This structure is passed as the pWVTData 
         /// parameter to the WinVerifyTrust function.
         /// </summary>
-        [StructLayout(LayoutKind.Sequential, Pack = 4, CharSet = CharSet.Unicode)]
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private struct WINTRUST_DATA : IDisposable
         {
             /// <summary>
