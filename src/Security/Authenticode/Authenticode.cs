@@ -177,10 +177,7 @@ namespace Intel.SBA.Security.Authenticode
                 // choice.
                 if (1/*WTD_CHOICE_FILE */== this.DwUnionChoice)
                 {
-                    WINTRUST_FILE_INFO fileInfo = new WINTRUST_FILE_INFO();
-                    // PtrToStructure into a boxed struct copy does not write back to the local, so
-                    // the Dispose on the next line sees the default PgKnownSubject.
-                    Marshal.PtrToStructure(this.PFile, fileInfo);
+                    WINTRUST_FILE_INFO fileInfo = (WINTRUST_FILE_INFO)Marshal.PtrToStructure(this.PFile, typeof(WINTRUST_FILE_INFO));
                     fileInfo.Dispose();
 
                     Marshal.DestroyStructure(this.PFile, typeof(WINTRUST_FILE_INFO));
@@ -299,6 +296,7 @@ namespace Intel.SBA.Security.Authenticode
 
             IntPtr pgActionID = IntPtr.Zero;
             IntPtr pWinTrustData = IntPtr.Zero;
+            WINTRUST_DATA winTrustData = new WINTRUST_DATA();
 
             try
             {
@@ -318,7 +316,7 @@ namespace Intel.SBA.Security.Authenticode
                     CbStruct = (UInt32)Marshal.SizeOf(typeof(WINTRUST_FILE_INFO))
                 };
 
-                WINTRUST_DATA winTrustData = new WINTRUST_DATA
+                winTrustData = new WINTRUST_DATA
                 {
                     CbStruct = (UInt32)Marshal.SizeOf(typeof(WINTRUST_DATA)),
                     DwProvFlags = WTD_REVOCATION_CHECK_END_CERT | WTD_CACHE_ONLY_URL_RETRIEVAL,
@@ -361,6 +359,8 @@ namespace Intel.SBA.Security.Authenticode
             }
             finally
             {
+                winTrustData.Dispose();
+
                 if (IntPtr.Zero != pgActionID)
                 {
                     Marshal.FreeHGlobal(pgActionID);
