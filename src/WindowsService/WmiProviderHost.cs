@@ -34,15 +34,15 @@ namespace Intel.SBA.WindowsService
             {
                 try
                 {
-                    // A provider that fails is logged by name, and the loop goes on with the
-                    // others.
+                    // A provider that fails is logged, by name once it was created, and the loop
+                    // goes on with the others.
                     providerLazy.Value.Register();
                     _logger.Verbose("Registered " + providerLazy.Value.Name);
 
                 }
                 catch (Exception ex)
                 {
-                    _logger.Error(ex, String.Format(SupportInfo.WMIRegisterError, providerLazy.Value.Name));
+                    _logger.Error(ex, String.Format(SupportInfo.WMIRegisterError, providerLazy.IsValueCreated ? providerLazy.Value.Name : null));
                 }
             }
         }

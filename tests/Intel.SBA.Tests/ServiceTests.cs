@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel.Composition;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
@@ -133,6 +134,21 @@ namespace Intel.SBA.Tests
         }
     }
 
+    [Export(typeof(IWmiProvider))]
+    public class FailingWmiProvider : IWmiProvider
+    {
+        public FailingWmiProvider()
+        {
+            throw new InvalidOperationException("provider fault");
+        }
+
+        public string Name { get { return "Failing"; } }
+
+        public void Register() { }
+
+        public void Unregister() { }
+    }
+
     public class ServiceTests
     {
         private const string UninstallEntry = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\SBA-Test-Editor";
@@ -255,6 +271,16 @@ namespace Intel.SBA.Tests
 
             Service.Call(Service.Compose(new string[0]), "StartThread");
             Assert.False(WindowsVersion.IsOSUpgraded);
+        }
+
+        [Fact]
+        public void WmiRegistrationGoesOnPastAProviderThatCannotBeCreated()
+        {
+            ServiceHostImpl service = Service.Compose(new string[0], "Intel.SBA.Tests.dll");
+            File.Delete(Service.LogFile);
+            ((ServiceHost)service.ServiceHost).WmiProviderHost.Register();
+            Assert.Contains("Registered ServiceManager", Service.Log);
+            Assert.Contains("provider fault", Service.Log);
         }
 
         [Fact]
