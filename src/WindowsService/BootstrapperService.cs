@@ -61,7 +61,7 @@ namespace Intel.SBA.WindowsService
                 try
                 {
                     // Any failure here is only logged, and startup keeps the current culture.
-                    LoadCultureInfo(_args, serviceData.EnrollmentData.LastKnownCulture);
+                    LoadCultureInfo(_args, serviceData == null ? null : serviceData.EnrollmentData.LastKnownCulture);
                 }
                 catch (Exception ex)
                 {

@@ -128,8 +128,10 @@ namespace Intel.SBA.WindowsService
         /// </summary>
         private void serviceInstaller1_AfterInstall(object sender, InstallEventArgs e)
         {
-            System.ServiceProcess.ServiceController service = new System.ServiceProcess.ServiceController(serviceInstaller1.ServiceName);
-            ServiceHelper.SetAccountPrivliges(service);
+            using (System.ServiceProcess.ServiceController service = new System.ServiceProcess.ServiceController(serviceInstaller1.ServiceName))
+            {
+                ServiceHelper.SetAccountPrivliges(service);
+            }
         }
 
         /// <summary>
