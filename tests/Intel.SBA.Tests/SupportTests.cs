@@ -3,7 +3,6 @@ using System.ComponentModel.Composition.Hosting;
 using System.IO;
 using System.Xml.Serialization;
 using Intel.SBA.Common;
-using Intel.SBA.Common.Configuration;
 using Intel.SBA.Common.Contracts;
 using Intel.SBA.ConfigurationData;
 using Intel.SBA.Utils;
@@ -54,7 +53,7 @@ namespace Intel.SBA.Tests
         [Fact]
         public void ServiceDataKeepsCultureAndOsVersionAndConvertsOnUpgrade()
         {
-            string file = Path.Combine(Directory.CreateDirectory(GlobalApplicationInfo.ApplicationDataPath).FullName, "ServiceData.xml");
+            string file = Service.DataFile;
             File.Delete(file);
             ServiceData data = ServiceData.Load();
             Assert.True(data.EnrollmentData.OperatingSystemVersionData == Version.None);
