@@ -105,7 +105,7 @@ namespace Intel.SBA.WindowsService
         /// private acceptedCommands field. If the field is absent, nothing changes, and any error
         /// is ignored. It is called from the constructor, before the service runs.
         /// </summary>
-        private void EnablePreshutdowenNotifactions()
+        private void EnablePreshutdownNotifications()
         {
             try
             {
@@ -171,7 +171,7 @@ namespace Intel.SBA.WindowsService
             // ServiceHost
             // 
             this.ServiceName = "Intel(R) Small Business Advantage";
-            EnablePreshutdowenNotifactions();
+            EnablePreshutdownNotifications();
             
         }
 

@@ -23,7 +23,7 @@ namespace Intel.SBA.Security.Authenticode
         /// Once set by a DNS timeout, every later call returns the cached false for the life of the
         /// process.
         /// </summary>
-        private bool _leak;
+        private bool _dnsTimedOut;
         private DateTime _lastChecked = DateTime.MinValue;
 
         private NetworkListManager()
@@ -58,7 +58,7 @@ namespace Intel.SBA.Security.Authenticode
             {
                 // First check is outside the lock for speed; it is repeated inside the lock so
                 // only one thread runs the probe.
-                if (this._leak || DateTime.Now < this._lastChecked.AddSeconds(ValidIntervalSeconds))
+                if (this._dnsTimedOut || DateTime.Now < this._lastChecked.AddSeconds(ValidIntervalSeconds))
                 {
                     return this._lastResult;
                 }
@@ -67,7 +67,7 @@ namespace Intel.SBA.Security.Authenticode
                 {
                     lock (SyncCache)
                     {
-                        if (this._leak || DateTime.Now < this._lastChecked.AddSeconds(ValidIntervalSeconds))
+                        if (this._dnsTimedOut || DateTime.Now < this._lastChecked.AddSeconds(ValidIntervalSeconds))
                         {
                             return this._lastResult;
                         }
@@ -79,7 +79,7 @@ namespace Intel.SBA.Security.Authenticode
                         IPHostEntry hostEntry = GetHostEntryAsync(MsftDns);
                         if (hostEntry == null)
                         {
-                            this._leak = true;
+                            this._dnsTimedOut = true;
                             this._lastResult = false;
                             return this._lastResult;
                         }
