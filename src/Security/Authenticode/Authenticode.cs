@@ -175,7 +175,7 @@ namespace Intel.SBA.Security.Authenticode
             {
                 // PFile is only allocated for the file choice, so it is only freed for that
                 // choice.
-                if (1/*WTD_CHOICE_FILE */== this.DwUnionChoice)
+                if (WTD_CHOICE_FILE == this.DwUnionChoice)
                 {
                     WINTRUST_FILE_INFO fileInfo = (WINTRUST_FILE_INFO)Marshal.PtrToStructure(this.PFile, typeof(WINTRUST_FILE_INFO));
                     fileInfo.Dispose();
@@ -477,7 +477,7 @@ namespace Intel.SBA.Security.Authenticode
                     // fault, so the offline excuse is dropped.
                     if (
                         x509ChainStatus.Status != X509ChainStatusFlags.PartialChain &&
-                        (uint) x509ChainStatus.Status != 0
+                        x509ChainStatus.Status != X509ChainStatusFlags.NoError
                         )
                     {
                         thisCouldBeBecauseThereIsNoNetwork = false;
