@@ -29,7 +29,6 @@ namespace Intel.SBA.WindowsService
                                            "MEILib.dll"
                                        };
 
-            MefLoadedAssemblies = null;
             // With the HECI feature, the EnergySaver common and service assemblies are left out of
             // the catalog. Otherwise both lists are the same.
             if (PlatformFeatureManager.Instance.HasFeature(PlatformFeature.HECI))
@@ -120,19 +119,17 @@ namespace Intel.SBA.WindowsService
                 IRunable runableHost;
                 if (isConsole)
                 {
-                    var bootstrapper = new BootstrapperService<RunableConsoleService>(args)
+                    runableHost = new BootstrapperService<RunableConsoleService>(args)
                     {
                         CatalogFiles = MefLoadedAssemblies
                     };
-                    runableHost = bootstrapper;
                 }
                 else
                 {
-                    var bootstrapper = new BootstrapperService<RunableWindowsService>(args)
+                    runableHost = new BootstrapperService<RunableWindowsService>(args)
                     {
                         CatalogFiles = MefLoadedAssemblies
                     };
-                    runableHost = bootstrapper;
                 }
 
                 // Run blocks for the whole life of the service or console session.

@@ -303,10 +303,8 @@ namespace Intel.SBA.Security.Authenticode
                 //
                 // Allocate the structures on the heap so they can be passed to the unmanaged code.
                 //
-                int guidLength = Marshal.SizeOf(typeof(Guid));
-                pgActionID = Marshal.AllocHGlobal(guidLength);
-                int dataLength = Marshal.SizeOf(typeof(WINTRUST_DATA));
-                pWinTrustData = Marshal.AllocHGlobal(dataLength);
+                pgActionID = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(Guid)));
+                pWinTrustData = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WINTRUST_DATA)));
 
                 WINTRUST_FILE_INFO winTrustFileInfo = new WINTRUST_FILE_INFO
                 {
@@ -512,8 +510,7 @@ namespace Intel.SBA.Security.Authenticode
 
             foreach (string hash in hashList)
             {
-                bool hashMatch = string.Equals(hash, hashString, StringComparison.InvariantCultureIgnoreCase);
-                if (hashMatch)
+                if (string.Equals(hash, hashString, StringComparison.InvariantCultureIgnoreCase))
                     return true;
             }
 

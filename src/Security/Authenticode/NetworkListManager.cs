@@ -114,10 +114,9 @@ namespace Intel.SBA.Security.Authenticode
                             // If the status code is Ok, check the contents of the returned page
                             using (var sr = new StreamReader(response.GetResponseStream()))
                             {
-                                string retVal = sr.ReadToEnd();
                                 // Exact, case-sensitive match of the whole body, so a trailing
                                 // newline fails.
-                                this._lastResult = retVal.Equals(MsftContents, System.StringComparison.InvariantCulture);
+                                this._lastResult = sr.ReadToEnd().Equals(MsftContents, System.StringComparison.InvariantCulture);
                             }
                         }
 
