@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using Intel.SBA.Common.Contracts;
 using Intel.SBA.Utils;
@@ -15,7 +14,6 @@ namespace Intel.SBA.SoftwareMonitor.Service
     internal class SotwareMonitorServicePiece : ServicePiece
     {
         private const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
-        private readonly List<string> _installedSoftware = new List<string>();
 
         [Import]
         private ILogger _logger;
@@ -35,9 +33,7 @@ namespace Intel.SBA.SoftwareMonitor.Service
                         object displayName = entry.GetValue("DisplayName");
                         if (displayName != null)
                         {
-                            string software = displayName + " " + entry.GetValue("DisplayVersion");
-                            _installedSoftware.Add(software);
-                            _logger.SupportInfo("Installed software: " + software);
+                            _logger.SupportInfo("Installed software: " + displayName + " " + entry.GetValue("DisplayVersion"));
                         }
                     }
                 }
@@ -46,7 +42,6 @@ namespace Intel.SBA.SoftwareMonitor.Service
 
         public override void Stop()
         {
-            _installedSoftware.Clear();
         }
     }
 }
